@@ -1,6 +1,6 @@
 using System;
 
-namespace PriraTor.Connectors.Therefore.Library
+namespace PriraTor.Connectors.Therefore.Library.Exceptions
 {
     internal class PooledConnectionException : Exception
     {

@@ -4,6 +4,7 @@ using PriraTor.Connectors.Sdk.Core;
 using PriraTor.Connectors.Sdk.Service;
 using PriraTor.Connectors.Sdk.Service.Authorisation;
 using PriraTor.Connectors.Therefore.Library;
+using COM = PriraTor.Connectors.Therefore.Library.COM;
 
 namespace PriraTor.Connectors.Therefore.Service
 {
@@ -75,6 +76,8 @@ namespace PriraTor.Connectors.Therefore.Service
                 // hold the only reference to it.
                 var connection = _connectionPool.Acquire(context, connection_params);
                 client = connection.Instance;
+                // Handing the connection back lets the pool reuse it for the same login.
+                connection.Dispose();
 
                 context.LogDebugMessage(LogLevel.Debug, "Connection successful");
                 return new ActionResult(StatusCodes.Success);

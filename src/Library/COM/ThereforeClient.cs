@@ -490,11 +490,12 @@ namespace PriraTor.Connectors.Therefore.Library.COM
                                         }
                                         break;
                                     case CategoryFieldTypes.MultipleKeyword:
+                                        var keyword_ids = new List<int>();
                                         foreach (var mk in row_field.FieldValue as KeywordValue[])
                                         {
                                             if (mk.Id > 0)
                                             {
-                                                row_field.FieldValue = mk.Id;
+                                                keyword_ids.Add(mk.Id);
                                             }
                                             else
                                             {
@@ -502,9 +503,10 @@ namespace PriraTor.Connectors.Therefore.Library.COM
 
                                                 var keyword = GetKeywordByName(category, category_field, mk.Name, mk.AutoCreate);
 
-                                                row_field.FieldValue = keyword.Id;
+                                                keyword_ids.Add(keyword.Id);
                                             }
                                         }
+                                        row_field.FieldValue = keyword_ids.ToArray();
                                         break;
                                 }
                             }

@@ -1,5 +1,6 @@
 using PriraTor.Connectors.Sdk.Core;
 using PriraTor.Connectors.Sdk.Service;
+using PriraTor.Connectors.Sdk.Service.Actions;
 using PriraTor.Connectors.Sdk.Service.Authorisation;
 using PriraTor.Connectors.Sdk.Service.Actions.Download;
 

@@ -4,6 +4,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using PriraTor.Connectors.Sdk.Core;
 using PriraTor.Connectors.Sdk.Service;
+using PriraTor.Connectors.Sdk.Service.Actions;
 using PriraTor.Connectors.Sdk.Service.Authorisation;
 using PriraTor.Connectors.Sdk.Service.Actions.Lookup;
 
