@@ -78,6 +78,11 @@ namespace ConnectorHost
             return ok ? 0 : 1;
         }
 
+        /// <summary>
+        /// Custom upload fields (and so their types) come from the category, when one is given.
+        /// </summary>
+        private static bool ListsCustomFields => _inputs.ContainsKey("fields") || Input("field.Category") != null;
+
         private static string Input(string name) => _inputs.TryGetValue(name, out var value) ? value : null;
 
         private static void Fill(Settings settings)
@@ -145,22 +150,20 @@ namespace ConnectorHost
                     var field_set = new FieldSet();
                     upload.GetBuiltinUploadFields(context, connection_settings, action_settings, field_set);
                     Fill(field_set);
+                    result = ListsCustomFields ? upload.GetCustomUploadFields(context, connection_settings, action_settings, field_set, field_set) : ClientSdk.ActionResult.Success;
+                    Fill(field_set);
                     if (_inputs.ContainsKey("fields"))
                     {
-                        result = upload.GetCustomUploadFields(context, connection_settings, action_settings, field_set, field_set);
                         PrintFields(field_set);
                     }
                     else if (Input("browsefield") != null)
                     {
-                        var field_value = field_set.All.FirstOrDefault(field => field.Name == Input("browsefield"))?.Value ?? "";
-                        upload.GetCustomUploadFields(context, connection_settings, action_settings, field_set, field_set);
+                        var field_value = Input("field." + Input("browsefield")) ?? "";
                         result = upload.BrowseStaticFieldValue(context, connection_settings, action_settings, field_set, Input("browsefield"), ref field_value);
                         Console.WriteLine($"{Input("browsefield")} = {field_value}");
                     }
                     else
                     {
-                        if (Input("field.Category") != null) upload.GetCustomUploadFields(context, connection_settings, action_settings, field_set, field_set);
-                        Fill(field_set);
                         result = upload.UploadDocument(context, connection_settings, action_settings, field_set, Input("document"), null, references, null);
                     }
                     break;
@@ -168,7 +171,7 @@ namespace ConnectorHost
                     throw new NotSupportedException($"Action '{action_id}' has no interface this host knows");
             }
 
-            Console.WriteLine($"Result: {result}");
+            Console.WriteLine($"Result: {(result == ClientSdk.ActionResult.Success ? "Success" : result == ClientSdk.ActionResult.Failed ? "Failed" : "Cancelled")}");
             references.ForEach(reference => Console.WriteLine($"Reference: {reference}"));
             foreach (var setting in action_settings.All)
             {
@@ -220,7 +223,7 @@ namespace ConnectorHost
                     var field_set = new FieldSet();
                     upload.GetBuiltinUploadFieldsAsync(context, connection_settings, authorisation, action_settings, field_set, cancellation_token).Wait();
                     Fill(field_set);
-                    var fields_result = Input("field.Category") == null && !_inputs.ContainsKey("fields") ? new ServiceSdk.ActionResult() : upload.GetCustomUploadFieldsAsync(context, connection_settings, authorisation, action_settings, field_set, field_set, cancellation_token).Result;
+                    var fields_result = !ListsCustomFields ? new ServiceSdk.ActionResult() : upload.GetCustomUploadFieldsAsync(context, connection_settings, authorisation, action_settings, field_set, field_set, cancellation_token).Result;
                     if (_inputs.ContainsKey("fields"))
                     {
                         PrintFields(field_set);

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using PriraTor.Connectors.Sdk.Core.DataTypes;
 using PriraTor.Connectors.Sdk.Service;
 using PriraTor.Connectors.Sdk.Service.Actions;
@@ -99,10 +100,9 @@ namespace PriraTor.Connectors.Therefore.Tests
             Console.SetOut(log);
             try
             {
-                for (var i = 0; i < 51; i++)
-                {
-                    Assert.Equal(2, Lookup("Categories").Length);
-                }
+                var lookups = Task.Run(() => Enumerable.Range(0, 51).Select(i => Lookup("Categories").Length).ToList());
+                Assert.True(lookups.Wait(TimeSpan.FromSeconds(60)), "a lookup did not answer");
+                Assert.All(lookups.Result, count => Assert.Equal(2, count));
             }
             finally
             {
