@@ -15,7 +15,6 @@ namespace PriraTor.Connectors.Sdk.Core.DataTypes
     public class Setting : ISetting
     {
         public string Id { get; set; }
-        public string Name { get; set; }
         public string Value { get; set; }
         public string CheckedValue { get; set; }
         public bool Checked => CheckedValue != null && Value == CheckedValue;
@@ -32,27 +31,27 @@ namespace PriraTor.Connectors.Sdk.Core.DataTypes
 
         public IEnumerable<Setting> All => _settings.Values;
 
-        private ISetting Add(string id, string name, string value, string checked_value = null)
+        private ISetting Add(string id, string value, string checked_value = null)
         {
-            var setting = new Setting { Id = id, Name = name, Value = value, CheckedValue = checked_value };
+            var setting = new Setting { Id = id, Value = value, CheckedValue = checked_value };
             _settings[id] = setting;
             return setting;
         }
 
         public ISetting AddTextSetting(string id, string name, string description, ConnectorTextBoxValidations validation = ConnectorTextBoxValidations.None, string default_value = "", string tool_tip = "", string mask = "")
-            => Add(id, name, default_value);
+            => Add(id, default_value);
 
         public ISetting AddTextSetting(string id, string name, string description, TextBoxValidations validation, string default_value = "")
-            => Add(id, name, default_value);
+            => Add(id, default_value);
 
         public ISetting AddPasswordSetting(string id, string name, string description, string default_value = "", string tool_tip = "", string mask = "")
-            => Add(id, name, default_value);
+            => Add(id, default_value);
 
         public ISetting AddBrowseSetting(string id, string name, string description)
-            => Add(id, name, "");
+            => Add(id, "");
 
         public ISetting AddCheckBoxSetting(string id, string name, string description, string checked_value, string unchecked_value, bool default_checked)
-            => Add(id, name, default_checked ? checked_value : unchecked_value, checked_value);
+            => Add(id, default_checked ? checked_value : unchecked_value, checked_value);
 
         /// <summary>
         /// What the host does when a browse setting's button is used: raises SettingBrowsing and

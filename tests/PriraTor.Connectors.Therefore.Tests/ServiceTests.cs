@@ -61,11 +61,11 @@ namespace PriraTor.Connectors.Therefore.Tests
         }
 
         [Fact]
-        public void DocumentDownloadReturnsTheStreamsBytes()
+        public async Task DocumentDownloadReturnsTheStreamsBytes()
         {
             var action = ServiceAction<IDownload>("Document", out var settings);
 
-            var result = action.GetContentStreamAsync(Context, ConnectionSettings, _authorisation, settings, "1", CancellationToken.None).Result;
+            var result = await action.GetContentStreamAsync(Context, ConnectionSettings, _authorisation, settings, "1", CancellationToken.None);
             Assert.Equal(StatusCodes.Success, result.Status);
             using (var reader = new StreamReader(result.ContentStream))
             {
@@ -93,7 +93,7 @@ namespace PriraTor.Connectors.Therefore.Tests
         }
 
         [Fact]
-        public void PoolReusesTheConnectionAcross51Calls()
+        public async Task PoolReusesTheConnectionAcross51Calls()
         {
             var log = new StringWriter();
             var console = Console.Out;
@@ -101,8 +101,8 @@ namespace PriraTor.Connectors.Therefore.Tests
             try
             {
                 var lookups = Task.Run(() => Enumerable.Range(0, 51).Select(i => Lookup("Categories").Length).ToList());
-                Assert.True(lookups.Wait(TimeSpan.FromSeconds(60)), "a lookup did not answer");
-                Assert.All(lookups.Result, count => Assert.Equal(2, count));
+                Assert.Same(lookups, await Task.WhenAny(lookups, Task.Delay(TimeSpan.FromSeconds(60))));
+                Assert.All(await lookups, count => Assert.Equal(2, count));
             }
             finally
             {
@@ -112,15 +112,15 @@ namespace PriraTor.Connectors.Therefore.Tests
         }
 
         [Fact]
-        public void SearchFindsAnArchivedDocumentByAnIndexValue()
+        public async Task SearchFindsAnArchivedDocumentByAnIndexValue()
         {
             var action = ServiceAction<ISearch>("SearchDocuments", out var settings);
-            var types = action.GetSearchTypesAsync(Context, ConnectionSettings, _authorisation, settings, CancellationToken.None).Result;
+            var types = await action.GetSearchTypesAsync(Context, ConnectionSettings, _authorisation, settings, CancellationToken.None);
             Assert.Equal(new[] { "Index", "Content", "Both" }, types.SearchTypes.Single().Fields.Select(field => field.Id));
 
             var query = new SearchQuery();
             query.Filters.Add(new SearchFilter { FieldId = "Index", Operator = FilterOperators.StartsWith, Value = "inv-10" });
-            var result = action.SearchNodesAsync(Context, ConnectionSettings, _authorisation, settings, query, null, CancellationToken.None).Result;
+            var result = await action.SearchNodesAsync(Context, ConnectionSettings, _authorisation, settings, query, null, CancellationToken.None);
 
             Assert.Equal(StatusCodes.Success, result.Status);
             Assert.Equal("1", result.Nodes.Single().Id);
