@@ -151,7 +151,6 @@ namespace ConnectorHost
                     upload.GetBuiltinUploadFields(context, connection_settings, action_settings, field_set);
                     Fill(field_set);
                     result = ListsCustomFields ? upload.GetCustomUploadFields(context, connection_settings, action_settings, field_set, field_set) : ClientSdk.ActionResult.Success;
-                    Fill(field_set);
                     if (_inputs.ContainsKey("fields"))
                     {
                         PrintFields(field_set);
@@ -229,7 +228,6 @@ namespace ConnectorHost
                         PrintFields(field_set);
                         return Print(fields_result);
                     }
-                    Fill(field_set);
                     var references = new DocumentReferenceCollection();
                     var upload_result = upload.UploadDocumentAsync(context, connection_settings, authorisation, action_settings, field_set, Input("document"), null, references, cancellation_token).Result;
                     references.ForEach(reference => Console.WriteLine($"Reference: {reference}"));

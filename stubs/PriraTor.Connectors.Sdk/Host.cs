@@ -143,7 +143,8 @@ namespace PriraTor.Connectors.Sdk.Core.DataTypes
 
     /// <summary>
     /// One upload field set for either side: built-in fields come through the definition, custom
-    /// ones through the custom field list, and Set adds a field of any other name as a String.
+    /// ones through the custom field list, and Set adds a field of any other name as a String; a
+    /// field listed after its value was set keeps the value and takes the listed type.
     /// </summary>
     public class FieldSet : ClientUpload.IFieldSet, ClientUpload.IFieldSetDefinition, ClientUpload.ICustomFields,
         ServiceUpload.IFieldSet, ServiceUpload.IFieldSetDefinition, ServiceUpload.ICustomFields
