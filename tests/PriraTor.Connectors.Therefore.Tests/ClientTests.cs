@@ -26,10 +26,17 @@ namespace PriraTor.Connectors.Therefore.Tests
         public void MissingClientApiIsReported()
         {
             Registry.ClassesRoot.DeleteSubKeyTree(API_KEY);
-            var action = ClientAction<IKfiBrowse>("BrowseDocuments", out var settings);
+            try
+            {
+                var action = ClientAction<IKfiBrowse>("BrowseDocuments", out var settings);
 
-            Assert.Equal(ActionResult.Failed, action.ShowBrowseDialog(Context, ConnectionSettings, settings, new List<string>(), new List<string>()));
-            Assert.Contains("ensure Therefore client is installed", Context.UserErrorMessages.Single());
+                Assert.Equal(ActionResult.Failed, action.ShowBrowseDialog(Context, ConnectionSettings, settings, new List<string>(), new List<string>()));
+                Assert.Contains("ensure Therefore client is installed", Context.UserErrorMessages.Single());
+            }
+            finally
+            {
+                Registry.ClassesRoot.CreateSubKey(API_KEY).Close();
+            }
         }
 
         [Fact]
