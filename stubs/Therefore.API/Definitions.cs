@@ -96,30 +96,30 @@ namespace Therefore.API
     /// </summary>
     public class TheKeywordDictionary : IEnumerable
     {
-        private int TypeNo { get; set; }
-        private List<TheKeyword> Keywords { get; set; } = new List<TheKeyword>();
+        private int _typeNo;
+        private List<TheKeyword> _keywords = new List<TheKeyword>();
 
         public void LoadByTypeNo(int type_no, TheServer server)
         {
             var source = server.Data.KeywordDictionaries.FirstOrDefault(dictionary => dictionary.TypeNo == type_no) ?? throw new Exception($"Keyword dictionary type {type_no} not found");
-            TypeNo = type_no;
-            Keywords = source.Keywords;
+            _typeNo = type_no;
+            _keywords = source.Keywords;
         }
 
-        public void Add(TheKeyword keyword) => Keywords.Add(keyword);
+        public void Add(TheKeyword keyword) => _keywords.Add(keyword);
 
         public void SaveChanges(TheServer server)
         {
             var data = server.Data;
-            var stored = data.KeywordDictionaries.First(dictionary => dictionary.TypeNo == TypeNo);
-            foreach (var keyword in Keywords.Where(keyword => keyword.ID == 0))
+            var stored = data.KeywordDictionaries.First(dictionary => dictionary.TypeNo == _typeNo);
+            foreach (var keyword in _keywords.Where(keyword => keyword.ID == 0))
             {
-                keyword.ID = stored.Keywords.Concat(Keywords).Max(existing => existing.ID) + 1;
+                keyword.ID = stored.Keywords.Concat(_keywords).Max(existing => existing.ID) + 1;
             }
-            stored.Keywords = Keywords;
+            stored.Keywords = _keywords;
             data.Save();
         }
 
-        public IEnumerator GetEnumerator() => Keywords.GetEnumerator();
+        public IEnumerator GetEnumerator() => _keywords.GetEnumerator();
     }
 }
