@@ -30,7 +30,7 @@ namespace Therefore.API
             }
         }
 
-        internal static StoreData Load()
+        public static StoreData Load()
         {
             using (var stream = File.OpenRead(Path.Combine(Folder, "store.xml")))
             {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
-using System.Xml.Serialization;
 using Microsoft.Win32;
 using PriraTor.Connectors.Sdk.Core;
 using PriraTor.Connectors.Sdk.Core.DataTypes;
@@ -69,13 +68,7 @@ namespace PriraTor.Connectors.Therefore.Tests
             return action;
         }
 
-        protected StoreData Store()
-        {
-            using (var stream = File.OpenRead(Path.Combine(StoreFolder, "store.xml")))
-            {
-                return (StoreData)new XmlSerializer(typeof(StoreData)).Deserialize(stream);
-            }
-        }
+        protected static StoreData Store() => StoreData.Load();
 
         protected static string[] Values(StoreDocument document, string column)
             => document.Values.Where(value => value.Col == column).OrderBy(value => value.Row).Select(value => value.Text).ToArray();
