@@ -392,6 +392,8 @@ internal class ConnectionPool : IDisposable
 						catch
 						{}
 					}
+
+					_sync.Dispose();
 				}
 			}
 		}

@@ -112,6 +112,18 @@ namespace Therefore.API
             return 1;
         }
 
+        /// <summary>
+        /// Releases this user's check-out without storing a version.
+        /// </summary>
+        public void UndoCheckOut(TheServer server)
+        {
+            var data = server.Data;
+            var document = Find(data);
+            if (!string.Equals(document.CheckedOutBy, server.UserName, StringComparison.OrdinalIgnoreCase)) throw new Exception($"Document {document.No} is not checked out");
+            document.CheckedOutBy = null;
+            data.Save();
+        }
+
         public void GetStreamInfo(int stream_no, out string file_name)
         {
             file_name = Stream(stream_no).Name;

@@ -139,6 +139,11 @@ namespace PriraTor.Connectors.Therefore.Tests
             Assert.DoesNotContain("Items", custom.Keys);
             Assert.DoesNotContain("Counter", custom.Keys);
 
+            var keyword = "";
+            Answer(Pick("Sales"));
+            Assert.Equal(ActionResult.DisplayedCompleted, action.BrowseStaticFieldValue(Context, ConnectionSettings, settings, field_set, "Items:1:ItemDepartment", ref keyword));
+            Assert.Equal("Sales", keyword);
+
             field_set.Set("InvoiceNo", "INV-4004");
             field_set.Set("Quantity", "12");
             field_set.Set("Paid", "yes");

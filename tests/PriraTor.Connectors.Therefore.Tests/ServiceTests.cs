@@ -163,6 +163,7 @@ namespace PriraTor.Connectors.Therefore.Tests
 
             Assert.Equal(StatusCodes.Error, result.Status);
             Assert.Equal("File type '.pdf' is incompatible with stream type '.txt'", result.Errors.Single());
+            Assert.Null(Store().Documents.Single().CheckedOutBy);
         }
 
         [Fact]
@@ -177,6 +178,10 @@ namespace PriraTor.Connectors.Therefore.Tests
             Assert.Equal(new[] { "2" }, Values(document, "Department"));
             Assert.Equal(new[] { "1", "3" }, Values(document, "Tags"));
             Assert.Contains(store.KeywordDictionaries.Single(dictionary => dictionary.TypeNo == 2).Keywords, keyword => keyword.Name == "Later" && keyword.ID == 3);
+
+            var (created, created_id) = Upload(WorkFile("archive.txt", "archive"), ("Department", "FindOrCreate:archive"));
+            Assert.Equal(StatusCodes.Success, created.Status);
+            Assert.Equal(new[] { "4" }, Values(Store().Documents.Single(stored => stored.No.ToString() == created_id), "Department"));
 
             var (refused, _) = Upload(WorkFile("unknown.txt", "unknown"), ("Department", "Nobody"));
             Assert.Equal(StatusCodes.Error, refused.Status);

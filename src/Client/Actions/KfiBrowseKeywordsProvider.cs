@@ -263,8 +263,7 @@ namespace PriraTor.Connectors.Therefore.Client.Actions
 
                 if (!this._connector.CreateClient(e.Context, e.ConnectionSettings, out therefore_client))
                 {
-                    // This early return skips the cancel at the end, so e.Cancel is not set when
-                    // no client can be created.
+                    e.Cancel = true;
                     return;
                 }
 

@@ -249,8 +249,8 @@ namespace PriraTor.Connectors.Therefore.Client.Actions
 
                                 var category = client_result.Value;
                                 // Keyword choices come from the category field whose column name
-                                // matches this upload field.
-                                string[] list_values = category.GetFieldByColumnName(field_name).GetKeywords().Select(i => i.Name).ToArray();
+                                // matches this upload field, or its last part for a table column.
+                                string[] list_values = category.GetFieldByColumnName(field_name.Split(':').Last()).GetKeywords().Select(i => i.Name).ToArray();
                                 if (context.FormTools.ShowChooseFromListForm("Select a keyword", "Category field", list_values, field_value, out string selected_keyword, null, context.OwnerWindow) == ActionResult.DisplayedCompleted)
                                 {
                                     field_value = selected_keyword;

@@ -165,9 +165,9 @@ namespace PriraTor.Connectors.Therefore.Library.COM
 
             foreach (global::Therefore.API.TheKeyword keyword in dictionary2)
             {
-                // The first case-insensitive name match is returned, which may be an already
-                // existing keyword of the same name rather than the one just added.
-                if (string.Equals(keyword.Name, keyword_name, StringComparison.CurrentCultureIgnoreCase))
+                // Deactivated keywords are skipped: one of the same name may already exist, and the
+                // caller only creates a keyword when no active one matches.
+                if (!keyword.Deactivated && string.Equals(keyword.Name, keyword_name, StringComparison.CurrentCultureIgnoreCase))
                 {
                     return new Keyword(keyword.Name, keyword.ID);
                 }

@@ -110,7 +110,10 @@ namespace PriraTor.Connectors.Therefore.Library.COM
         {
             // Checks that the client's type library is registered. It only tests for the registry
             // key and does not load the COM server.
-            return Registry.ClassesRoot.OpenSubKey(@"TypeLib\{37687F89-8603-4E42-A5F4-4FBAB011D5F3}\3.0\0") != null;
+            using (var key = Registry.ClassesRoot.OpenSubKey(@"TypeLib\{37687F89-8603-4E42-A5F4-4FBAB011D5F3}\3.0\0"))
+            {
+                return key != null;
+            }
         }
 
         public ClientResult<(int id, int stream_no)> SelectDocument()
@@ -596,6 +599,7 @@ namespace PriraTor.Connectors.Therefore.Library.COM
         public ClientResult<int> AddVersion(string file_path, int document_id, string comments)
         {
             var document = new global::Therefore.API.TheDocument();
+            var checked_out = false;
 
             try
             {
@@ -613,6 +617,8 @@ namespace PriraTor.Connectors.Therefore.Library.COM
                 // checked out, and current_user then names the user who holds it.
                 if (document.CheckOut(this._server, 0, out current_user, out checked_out_no) == 1)
                 {
+                    checked_out = true;
+
                     LogMessage(LogLevel.Debug, $"Checking stream file type");
 
                     var stream_file_path = "";
@@ -622,10 +628,11 @@ namespace PriraTor.Connectors.Therefore.Library.COM
                     var new_file_extension = System.IO.Path.GetExtension(file_path);
 
                     // The new version must keep the same file extension as stream 0, compared
-                    // case-insensitively. A mismatch returns an error before any bytes are
-                    // written.
+                    // case-insensitively. A mismatch undoes the check-out and returns an error
+                    // before any bytes are written.
                     if (!String.Equals(stream_file_extension, new_file_extension, StringComparison.CurrentCultureIgnoreCase))
                     {
+                        document.UndoCheckOut(this._server);
                         return ClientResult<int>.Error($"File type '{new_file_extension}' is incompatible with stream type '{stream_file_extension}'");
                     }
 
@@ -677,6 +684,11 @@ namespace PriraTor.Connectors.Therefore.Library.COM
             catch (Exception ex)
             {
                 LogException(LogLevel.Error, ex);
+
+                if (checked_out)
+                {
+                    document.UndoCheckOut(this._server);
+                }
 
                 return ClientResult<int>.Error(ex.Message);
             }
@@ -735,6 +747,10 @@ namespace PriraTor.Connectors.Therefore.Library.COM
                     if (categories_client_result.Success)
                     {
                         category_ids = categories_client_result.Value.Where(x => x.FullTextEnabled).Select(x => x.Id).ToList();
+                    }
+                    else
+                    {
+                        return ClientResult<List<(int id, string file_name)>>.Error(categories_client_result.ErrorMessage);
                     }
                 }
 
