@@ -97,6 +97,12 @@ namespace Therefore.API
 
         private StoreDocument Find(StoreData data) => data.Documents.First(document => document.No == _stored.No);
 
+        private StoreDocument FindCheckedOut(StoreData data, TheServer server)
+        {
+            var document = Find(data);
+            return string.Equals(document.CheckedOutBy, server.UserName, StringComparison.OrdinalIgnoreCase) ? document : throw new Exception($"Document {document.No} is not checked out");
+        }
+
         /// <summary>
         /// Returns 1 when checked out to this user; 0, with the holder's name, when another user has it.
         /// </summary>
@@ -118,8 +124,7 @@ namespace Therefore.API
         public void UndoCheckOut(TheServer server)
         {
             var data = server.Data;
-            var document = Find(data);
-            if (!string.Equals(document.CheckedOutBy, server.UserName, StringComparison.OrdinalIgnoreCase)) throw new Exception($"Document {document.No} is not checked out");
+            var document = FindCheckedOut(data, server);
             document.CheckedOutBy = null;
             data.Save();
         }
@@ -144,8 +149,7 @@ namespace Therefore.API
         public int CheckIn(TheServer server, string comments)
         {
             var data = server.Data;
-            var document = Find(data);
-            if (!string.Equals(document.CheckedOutBy, server.UserName, StringComparison.OrdinalIgnoreCase)) throw new Exception($"Document {document.No} is not checked out");
+            var document = FindCheckedOut(data, server);
             document.Version++;
             if (_checkedOutStream != null)
             {
