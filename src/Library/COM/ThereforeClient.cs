@@ -202,14 +202,11 @@ namespace PriraTor.Connectors.Therefore.Library.COM
         {
             try
             {
-                var category = "";
-                var result = 0;
-
                 LogMessage(LogLevel.Debug, $"Showing SelectCategory dialog");
 
                 // The dialog returns the chosen category id. A result of zero or less is treated
                 // as a cancel.
-                result = this._server.ShowCategorySelectionDialog(global::Therefore.API.ThePermissionType.CategoryArchivePermission, 0, out category);
+                var result = this._server.ShowCategorySelectionDialog(global::Therefore.API.ThePermissionType.CategoryArchivePermission, 0, out var category);
 
                 return result > 0 ? ClientResult<(string name, int id)>.Ok((category, result)) : ClientResult<(string name, int id)>.Cancel();
             }
@@ -266,7 +263,7 @@ namespace PriraTor.Connectors.Therefore.Library.COM
             try
             {
                 var category_names = GetCategoryNames();
-                var temporal_classes = new List<TMT.ICategoryClient>();
+                var categories = new List<TMT.ICategoryClient>();
 
                 if (!category_names.Success)
                 {
@@ -277,19 +274,19 @@ namespace PriraTor.Connectors.Therefore.Library.COM
                 // of a partial list.
                 foreach (var category_name in category_names.Value)
                 {
-                    var temporal_class = GetCategory(category_name);
+                    var category = GetCategory(category_name);
 
-                    if (temporal_class.Success)
+                    if (category.Success)
                     {
-                        temporal_classes.Add(temporal_class.Value);
+                        categories.Add(category.Value);
                     }
                     else
                     {
-                        return ClientResult<List<TMT.ICategoryClient>>.Error(temporal_class);
+                        return ClientResult<List<TMT.ICategoryClient>>.Error(category);
                     }
                 }
 
-                return ClientResult<List<TMT.ICategoryClient>>.Ok(temporal_classes);
+                return ClientResult<List<TMT.ICategoryClient>>.Ok(categories);
             }
             catch (Exception ex)
             {
@@ -303,11 +300,9 @@ namespace PriraTor.Connectors.Therefore.Library.COM
         {
             try
             {
-                var result = 0;
-
                 LogMessage(LogLevel.Debug, $"Showing SelectCategory dialog");
 
-                result = this._server.ShowCaseDefinitionSelectionDialog();
+                var result = this._server.ShowCaseDefinitionSelectionDialog();
 
                 return result > 0 ? ClientResult<int>.Ok( result) : ClientResult<int>.Cancel();
             }
@@ -326,25 +321,25 @@ namespace PriraTor.Connectors.Therefore.Library.COM
                 this._server.GetObjects(global::Therefore.API.TheObjectType.CaseDefinition, global::Therefore.API.ThePermissionType.AccessPermission, global::Therefore.API.TheGetObjectFlags.GetNoFolders, out global::Therefore.API.TheFolderItemList the_folder_item_list, out global::Therefore.API.TheFolderList the_folder_list);
 
                 var cds = the_folder_item_list.Cast<global::Therefore.API.TheFolderItem>();
-                var temporal_classes = new List<TMT.ICategoryClient>();
+                var case_definitions = new List<TMT.ICategoryClient>();
 
                 // Loads each case definition in turn. The first failure ends the loop and its
                 // error is returned.
                 foreach (var cd in cds)
                 {
-                    var temporal_class = GetCaseDefinition(cd.ID);
+                    var case_definition = GetCaseDefinition(cd.ID);
 
-                    if (temporal_class.Success)
+                    if (case_definition.Success)
                     {
-                        temporal_classes.Add(temporal_class.Value);
+                        case_definitions.Add(case_definition.Value);
                     }
                     else
                     {
-                        return ClientResult<List<TMT.ICategoryClient>>.Error(temporal_class);
+                        return ClientResult<List<TMT.ICategoryClient>>.Error(case_definition);
                     }
                 }
 
-                return ClientResult<List<TMT.ICategoryClient>>.Ok(temporal_classes);
+                return ClientResult<List<TMT.ICategoryClient>>.Ok(case_definitions);
             }
             catch (Exception ex)
             {
@@ -608,21 +603,17 @@ namespace PriraTor.Connectors.Therefore.Library.COM
                 // Stream 0 is the only stream replaced. Any other streams are left as they are.
                 document.Retrieve(document_id, 0, "", this._server, false);
 
-                var current_user = "";
-                var checked_out_no = 0;
-
                 LogMessage(LogLevel.Debug, $"Checking out document");
 
                 // CheckOut returns 1 on success. Any other value means the document could not be
                 // checked out, and current_user then names the user who holds it.
-                if (document.CheckOut(this._server, 0, out current_user, out checked_out_no) == 1)
+                if (document.CheckOut(this._server, 0, out var current_user, out var checked_out_no) == 1)
                 {
                     checked_out = true;
 
                     LogMessage(LogLevel.Debug, $"Checking stream file type");
 
-                    var stream_file_path = "";
-                    document.GetStreamInfo(0, out stream_file_path);
+                    document.GetStreamInfo(0, out var stream_file_path);
 
                     var stream_file_extension = System.IO.Path.GetExtension(stream_file_path);
                     var new_file_extension = System.IO.Path.GetExtension(file_path);
@@ -643,32 +634,32 @@ namespace PriraTor.Connectors.Therefore.Library.COM
 
                         // Stream 0 is cast to the COM IStream so its bytes can be overwritten in
                         // place while the document is checked out.
-                        var memory_stream = (IStream)document.GetStream(0);
+                        var stream = (IStream)document.GetStream(0);
 
                         LogMessage(LogLevel.Debug, $"Setting stream size = {fs.Length}");
 
                         // Sizes stream 0 to the new file's length before writing, so content from
                         // the older version is not left past the end of the new data.
-                        memory_stream.SetSize(fs.Length);
+                        stream.SetSize(fs.Length);
 
-                        byte[] ibuffer = new byte[204800];
-                        long fLength = fs.Length;
-                        int offset = 0;
+                        byte[] buffer = new byte[204800];
+                        long remaining_length = fs.Length;
+                        int bytes_read = 0;
 
                         LogMessage(LogLevel.Debug, $"Writing bytes to stream");
 
                         // Copies the file in chunks of up to 204800 bytes. The loop ends once the
                         // remaining length reaches zero, so a zero-length file writes nothing
                         // beyond the SetSize call.
-                        while (fLength > 0)
+                        while (remaining_length > 0)
                         {
-                            offset = fs.Read(ibuffer, 0, ibuffer.Length);
-                            fLength -= offset;
+                            bytes_read = fs.Read(buffer, 0, buffer.Length);
+                            remaining_length -= bytes_read;
                             // IStream.Write takes the buffer, a byte count and a pointer for the
                             // written count. The count passed is the number of bytes just read, so
                             // only the filled part of the buffer is written. IntPtr.Zero means the
                             // written count is not returned.
-                            memory_stream.Write(ibuffer, offset, IntPtr.Zero);
+                            stream.Write(buffer, bytes_read, IntPtr.Zero);
                         }
                     }
 
@@ -768,7 +759,7 @@ namespace PriraTor.Connectors.Therefore.Library.COM
 
                 var results = new List<(int, string)>();
 
-                foreach (global::Therefore.API.TheFullTextQueryResultRow result in fulltext_results.Cast<global::Therefore.API.TheFullTextQueryResultRow>())
+                foreach (global::Therefore.API.TheFullTextQueryResultRow result in fulltext_results)
                 {
                     // Each result row gives the document number and its title, which is returned
                     // as the file name.
