@@ -157,13 +157,13 @@ namespace PriraTor.Connectors.Therefore.Library.COM
 
             dictionary.SaveChanges(server);
 
-            var dictionary2 = new global::Therefore.API.TheKeywordDictionary();
+            var reloaded_dictionary = new global::Therefore.API.TheKeywordDictionary();
 
             // A fresh dictionary is loaded because the saved one is not relied on to carry the new
             // ID.
-            dictionary2.LoadByTypeNo(field.TypeNo, server);
+            reloaded_dictionary.LoadByTypeNo(field.TypeNo, server);
 
-            foreach (global::Therefore.API.TheKeyword keyword in dictionary2)
+            foreach (global::Therefore.API.TheKeyword keyword in reloaded_dictionary)
             {
                 // Deactivated keywords are skipped: one of the same name may already exist, and the
                 // caller only creates a keyword when no active one matches.
