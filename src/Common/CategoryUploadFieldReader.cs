@@ -261,7 +261,7 @@ namespace PriraTor.Connectors.Therefore.Common
                 }
             }
 
-            return ReaderValues(logger, reader, value_converter, csv_reader);
+            return ReadValues(logger, reader, value_converter, csv_reader);
         }
 
         public static List<CategoryFieldValue> ReadValues(
@@ -284,10 +284,10 @@ namespace PriraTor.Connectors.Therefore.Common
                 }
             }
 
-            return ReaderValues(logger, reader, value_converter, csv_reader);
+            return ReadValues(logger, reader, value_converter, csv_reader);
         }
 
-        public static List<CategoryFieldValue> ReaderValues(
+        public static List<CategoryFieldValue> ReadValues(
             ILogger logger,
             CategoryUploadFieldReader reader,
             ValueConverterDelegate value_converter, 
@@ -295,9 +295,9 @@ namespace PriraTor.Connectors.Therefore.Common
         {
             List<CategoryFieldValue> all_fields = new List<CategoryFieldValue>();
 
-            IEnumerable<CategoryFieldValue> csv_fields = reader.ReadCategoryFields(value_converter);
+            IEnumerable<CategoryFieldValue> category_fields = reader.ReadCategoryFields(value_converter);
 
-            all_fields.AddRange(csv_fields);
+            all_fields.AddRange(category_fields);
 
             foreach (Table table in reader.Tables.Values)
             {
