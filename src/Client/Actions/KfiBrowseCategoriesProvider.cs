@@ -9,8 +9,8 @@ using System.Collections.Generic;
 namespace PriraTor.Connectors.Therefore.Client.Actions
 {
     /// <summary>
-    /// Browse field that stores the chosen category as an object reference built from its position
-    /// and catalog id.
+    /// Browse field that stores the chosen category as an object reference built from its name and
+    /// id.
     /// </summary>
     [ActionDescriptor("BrowseCategories", "Browse for a Category", Description = "Browse for a Category.")]
     internal class KfiBrowseCategoriesProvider : IKfiBrowse
@@ -69,18 +69,18 @@ namespace PriraTor.Connectors.Therefore.Client.Actions
                     return ActionResult.Failed;
                 }
 
-                // Position is the category name shown to the user and logged; catalog_id is what
-                // identifies it on the server.
-                var (position, catalog_id) = result.Value;
+                // The name is shown to the user and logged; the id is what identifies the category
+                // on the server.
+                var (category_name, category_id) = result.Value;
 
-                context.LogDebugMessage(LogLevel.Info, "User selected category '" + position + "'");
+                context.LogDebugMessage(LogLevel.Info, "User selected category '" + category_name + "'");
 
                 // Cleared first so the field holds exactly one value, the chosen category, and no
                 // stale entries.
                 display_values.Clear();
                 // ObjectReferenceUtil combines the visible name and the id into one display
                 // string, so the id travels with the field value.
-                display_values.Add(ObjectReferenceUtil.Create(position, catalog_id));
+                display_values.Add(ObjectReferenceUtil.Create(category_name, category_id));
                 return ActionResult.Success;
             }
             catch (Exception ex)
