@@ -30,7 +30,7 @@ namespace PriraTor.Connectors.Therefore.Client.Actions
 
             public ISetting FormPosition { get; set; }
             public string Category { get; set; }
-            public int? CaseDefintionNo { get; set; }
+            public int? CaseDefinitionNo { get; set; }
             public string CategoryField { get; set; }
             public bool DisplayAsList { get; set; }
 
@@ -40,15 +40,15 @@ namespace PriraTor.Connectors.Therefore.Client.Actions
                 Category = action_settings[CategoryParamId].Value;
 
                 int case_definition_no;
-                // A blank or non-numeric value leaves CaseDefintionNo null, which callers treat as
+                // A blank or non-numeric value leaves CaseDefinitionNo null, which callers treat as
                 // "no case definition chosen".
                 if (!int.TryParse(action_settings[CaseDefinitionNoParamId].Value, out case_definition_no))
                 {
-                    CaseDefintionNo = null;
+                    CaseDefinitionNo = null;
                 }
                 else
                 {
-                    CaseDefintionNo = case_definition_no;
+                    CaseDefinitionNo = case_definition_no;
                 }
 
                 CategoryField = action_settings[CategoryFieldParamId].Value;
@@ -138,7 +138,7 @@ namespace PriraTor.Connectors.Therefore.Client.Actions
                 ICategoryClient category_client = null;
 
                 // Category takes precedence over case definition. When both are set,
-                // CaseDefintionNo is ignored.
+                // CaseDefinitionNo is ignored.
                 if (!string.IsNullOrEmpty(settings.Category))
                 {
                     var category = settings.Category;
@@ -162,9 +162,9 @@ namespace PriraTor.Connectors.Therefore.Client.Actions
 
                     category_client = category_result.Value;
                 }
-                else if (settings.CaseDefintionNo != null)
+                else if (settings.CaseDefinitionNo != null)
                 {
-                    var case_definition_result = therefore_client.GetCaseDefinition(settings.CaseDefintionNo.Value);
+                    var case_definition_result = therefore_client.GetCaseDefinition(settings.CaseDefinitionNo.Value);
 
                     if (!case_definition_result.Success)
                     {
@@ -207,14 +207,14 @@ namespace PriraTor.Connectors.Therefore.Client.Actions
                             display_value_to_select = keywords.Contains(display_values[0]) ? display_values[0] : null;
                         }
 
-                        string selected_part_number;
+                        string selected_keyword;
 
-                        if (context.FormTools.ShowChooseFromListForm("Select a keyword", "Select a keyword", keywords, display_value_to_select, out selected_part_number, null, context.OwnerWindow) == ActionResult.Success)
+                        if (context.FormTools.ShowChooseFromListForm("Select a keyword", "Select a keyword", keywords, display_value_to_select, out selected_keyword, null, context.OwnerWindow) == ActionResult.Success)
                         {
                             // The chosen keyword replaces any previous values, leaving exactly one
                             // entry.
                             display_values.Clear();
-                            display_values.Add(selected_part_number);
+                            display_values.Add(selected_keyword);
                             return ActionResult.Success;
                         }
                         else
@@ -290,11 +290,11 @@ namespace PriraTor.Connectors.Therefore.Client.Actions
                         }
 
                         string selected_object_name;
-                        int selected_objecto_storage;
-                        (selected_object_name, selected_objecto_storage) = category_client_result.Value;
+                        int selected_object_storage;
+                        (selected_object_name, selected_object_storage) = category_client_result.Value;
                         // The name and storage number are packed into one string. Readers detect
                         // and split it with ObjectReferenceUtil.IsReference and Split.
-                        var returned_value = ObjectReferenceUtil.Create(selected_object_name, selected_objecto_storage);
+                        var returned_value = ObjectReferenceUtil.Create(selected_object_name, selected_object_storage);
                         e.NewValue = returned_value;
                         e.Context.LogDebugMessage(LogLevel.Debug, "Item returned = " + returned_value);
                         return;
@@ -313,10 +313,10 @@ namespace PriraTor.Connectors.Therefore.Client.Actions
                             return;
                         }
 
-                        var case_defintion_no = case_definition_result.Value;
+                        var case_definition_no = case_definition_result.Value;
                         // Stored as text, then parsed back by Settings.Load with int.TryParse.
-                        e.NewValue = case_defintion_no.ToString();
-                        e.Context.LogDebugMessage(LogLevel.Debug, $"Item returned = {case_defintion_no}");
+                        e.NewValue = case_definition_no.ToString();
+                        e.Context.LogDebugMessage(LogLevel.Debug, $"Item returned = {case_definition_no}");
                         return;
 
                     case Settings.CategoryFieldParamId:
@@ -348,9 +348,9 @@ namespace PriraTor.Connectors.Therefore.Client.Actions
 
                             category_client = category_result.Value;
                         }
-                        else if (settings.CaseDefintionNo != null)
+                        else if (settings.CaseDefinitionNo != null)
                         {
-                            var case_definition_result1 = therefore_client.GetCaseDefinition(settings.CaseDefintionNo.Value);
+                            var case_definition_result1 = therefore_client.GetCaseDefinition(settings.CaseDefinitionNo.Value);
 
                             if (!case_definition_result1.Success)
                             {
@@ -371,14 +371,14 @@ namespace PriraTor.Connectors.Therefore.Client.Actions
 
                         if (category_client != null)
                         {
-                            var field_names_list = category_client.GetFields();
+                            var fields = category_client.GetFields();
 
                             // Fields without a column name are dropped first, so
                             // field_display_text and field_names stay index-aligned and
                             // selected_index maps a caption back to its column name.
-                            field_names_list = field_names_list.Where(field => !string.IsNullOrEmpty(field.ColumnName)).ToList();
-                            var field_display_text = field_names_list.ConvertAll(field => field.Caption).ToArray();
-                            field_names = field_names_list.ConvertAll(field => field.ColumnName).ToArray();
+                            fields = fields.Where(field => !string.IsNullOrEmpty(field.ColumnName)).ToList();
+                            var field_display_text = fields.ConvertAll(field => field.Caption).ToArray();
+                            field_names = fields.ConvertAll(field => field.ColumnName).ToArray();
 
                             // Pre-selects every column whose name contains the current value, not
                             // just an exact match. An empty current value matches all fields.
