@@ -214,12 +214,12 @@ namespace PriraTor.Connectors.Therefore.Client.Actions
                         var select_document_result = client.SelectDocument();
                         if (select_document_result.Success)
                         {
-                            var stream_number = select_document_result.Value.Item1;
-                            var file_no = select_document_result.Value.Item2;
-                            context.LogDebugMessage(LogLevel.Debug, $"User selected document '{stream_number}' (Stream no. '{file_no}')");
+                            var document_id = select_document_result.Value.Item1;
+                            var stream_no = select_document_result.Value.Item2;
+                            context.LogDebugMessage(LogLevel.Debug, $"User selected document '{document_id}' (Stream no. '{stream_no}')");
                             // Only the first tuple item is kept as the field value, and Load later
                             // parses it as the parent document number.
-                            field_value = stream_number.ToString();
+                            field_value = document_id.ToString();
                             return ActionResult.Success;
                         }
                         else if (select_document_result.Cancelled)
@@ -293,7 +293,7 @@ namespace PriraTor.Connectors.Therefore.Client.Actions
                 if (!_connector.CreateClient(context, connection_settings, out Library.IThereforeClient client))
                     return ActionResult.Fail;
 
-                int onbase_docid = 0;
+                int document_id = 0;
 
                 // LineItems
 
@@ -319,23 +319,23 @@ namespace PriraTor.Connectors.Therefore.Client.Actions
                 if (fields.ParentDocument > -1)
                 {
                     // Versions take no index values, so document_fields go unused on this path.
-                    var thereforeDocId = client.AddVersion(document_path, fields.ParentDocument, fields.Comment);
-                    onbase_docid = thereforeDocId.Value;
-                    if (!thereforeDocId.Success)
+                    var add_version_result = client.AddVersion(document_path, fields.ParentDocument, fields.Comment);
+                    document_id = add_version_result.Value;
+                    if (!add_version_result.Success)
                     {
-                        context.LogUserErrorMessage(thereforeDocId.ErrorMessage);
+                        context.LogUserErrorMessage(add_version_result.ErrorMessage);
                         return ActionResult.Fail;
                     }
                 }
                 else if (!string.IsNullOrEmpty(fields.CategoryName))
                 {
-                    var createDocResult = client.CreateDocument(document_path, fields.CategoryName, fields.CategoryId, fields.Comment, document_fields);
+                    var create_document_result = client.CreateDocument(document_path, fields.CategoryName, fields.CategoryId, fields.Comment, document_fields);
 
-                    onbase_docid = createDocResult.Value;
+                    document_id = create_document_result.Value;
 
-                    if (!createDocResult.Success)
+                    if (!create_document_result.Success)
                     {
-                        context.LogUserErrorMessage(createDocResult.ErrorMessage);
+                        context.LogUserErrorMessage(create_document_result.ErrorMessage);
                         return ActionResult.Fail;
                     }
 
@@ -349,7 +349,7 @@ namespace PriraTor.Connectors.Therefore.Client.Actions
 
 
                 // Process Document IDs
-                string doc_id = string.Format("{0}", onbase_docid);
+                string doc_id = string.Format("{0}", document_id);
 
                 context.LogDebugMessage(LogLevel.Text, "Document ID = " + doc_id);
 
