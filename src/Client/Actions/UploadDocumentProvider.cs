@@ -70,7 +70,7 @@ namespace PriraTor.Connectors.Therefore.Client.Actions
                         bool custom = CustomCheck(category_field.FieldType);
                         // Only String fields carry the category's maximum length; every other type
                         // passes 0.
-                        int desired_field_length = (desired_field_type == "String") ? category_field.MaxLength : 0;
+                        int desired_field_length = (desired_field_type == Fields.STRING_FIELD_TYPE) ? category_field.MaxLength : 0;
 
 
                         // A field with no column name cannot be addressed when uploading, so it is
@@ -126,27 +126,27 @@ namespace PriraTor.Connectors.Therefore.Client.Actions
                     switch (field_type)
                     {
                         case CategoryFieldTypes.Date:
-                            return "Date";
+                            return Fields.DATE_FIELD_TYPE;
 
                         case CategoryFieldTypes.Integer:
-                            return "Integer";
+                            return Fields.INTEGER_FIELD_TYPE;
 
                         case CategoryFieldTypes.Boolean:
-                            return "Boolean";
+                            return Fields.BOOLEAN_FIELD_TYPE;
 
                         case CategoryFieldTypes.Currency:
-                            return "Currency";
+                            return Fields.CURRENCY_FIELD_TYPE;
 
                         case CategoryFieldTypes.String:
-                            return "String";
+                            return Fields.STRING_FIELD_TYPE;
 
                         case CategoryFieldTypes.SingleKeyword:
-                            return "Keyword";
+                            return Fields.KEYWORD_FIELD_TYPE;
 
                         case CategoryFieldTypes.MultipleKeyword:
-                            return "Keyword Multi";
+                            return Fields.KEYWORD_MULTI_FIELD_TYPE;
                     }
-                    return "String";
+                    return Fields.STRING_FIELD_TYPE;
                 }
 
                 bool CustomCheck(CategoryFieldTypes field_type)
@@ -190,7 +190,7 @@ namespace PriraTor.Connectors.Therefore.Client.Actions
 
                 switch (field_name)
                 {
-                    case "Category":
+                    case Fields.CATEGORY_FIELD_NAME:
                         var select_category_result = client.SelectCategory();
                         if (select_category_result.Success)
                         {
@@ -210,7 +210,7 @@ namespace PriraTor.Connectors.Therefore.Client.Actions
                         }
                         break;
 
-                    case "Parent Document":
+                    case Fields.PARENT_DOCUMENT_FIELD_NAME:
                         var select_document_result = client.SelectDocument();
                         if (select_document_result.Success)
                         {
@@ -236,7 +236,7 @@ namespace PriraTor.Connectors.Therefore.Client.Actions
                         // Any field other than the two built-ins is a category column, so
                         // field_name is used as the column name.
                         var action_field = current_field_set.Fields[field_name];
-                        if (action_field.SelectedType == "Keyword" || action_field.SelectedType == "Keyword Multi")
+                        if (action_field.SelectedType == Fields.KEYWORD_FIELD_TYPE || action_field.SelectedType == Fields.KEYWORD_MULTI_FIELD_TYPE)
                         {
                             if (!String.IsNullOrEmpty(fields.CategoryName))
                             {
