@@ -91,14 +91,14 @@ namespace PriraTor.Connectors.Therefore.Client
 
         private class Settings : OutputFormSettings
         {
-            public const string DEFAULT_CATERGORY = "DefaultCategory";
+            public const string DEFAULT_CATEGORY = "DefaultCategory";
             public const string FORM_POSITION = "FormPosition";
 
             public ISetting FormPosition { get; set; }
 
             public void Load(ISettings action_settings)
             {
-                DefaultCategory = action_settings[DEFAULT_CATERGORY].Value;
+                DefaultCategory = action_settings[DEFAULT_CATEGORY].Value;
                 // The setting object itself is kept, not its value, so the form position can be
                 // read from it or written to it directly.
                 FormPosition = action_settings[FORM_POSITION];
@@ -107,13 +107,13 @@ namespace PriraTor.Connectors.Therefore.Client
             public void Save(ISettings action_settings)
             {
                 // Only the default category is saved explicitly here.
-                action_settings[DEFAULT_CATERGORY].Value = DefaultCategory;
+                action_settings[DEFAULT_CATEGORY].Value = DefaultCategory;
             }
 
             public static bool SettingDefinitions(IContext context, ISettings output_settings)
             {
                 output_settings.AddTextSetting(
-                    DEFAULT_CATERGORY, "Default Category", "", 
+                    DEFAULT_CATEGORY, "Default Category", "", 
                     ConnectorTextBoxValidations.None);
 
                 output_settings.AddTextSetting(
