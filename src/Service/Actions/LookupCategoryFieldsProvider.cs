@@ -68,9 +68,9 @@ namespace PriraTor.Connectors.Therefore.Service.Actions
 
                     category = clientResult.Value;
                 }
-                else if (settings.CaseDefintionNo.HasValue)
+                else if (settings.CaseDefinitionNo.HasValue)
                 {
-                    var clientResult = thereforeClient.GetCaseDefinition(settings.CaseDefintionNo.Value);
+                    var clientResult = thereforeClient.GetCaseDefinition(settings.CaseDefinitionNo.Value);
                     if (!clientResult.Success)
                     {
                         return new LookupValuesResult(StatusCodes.AR_USER_ERROR, clientResult.ErrorMessage);
@@ -116,7 +116,7 @@ namespace PriraTor.Connectors.Therefore.Service.Actions
 
             public string Category { get; set; }
 
-            public int? CaseDefintionNo { get; set; }
+            public int? CaseDefinitionNo { get; set; }
 
             public void Load(ISettings action_settings)
             {                
@@ -126,11 +126,11 @@ namespace PriraTor.Connectors.Therefore.Service.Actions
                 // gives 12, "12a" gives null.
                 if (!int.TryParse(action_settings[CASE_DEFINITION_NO_PARAM_ID].Value, out var caseDefinitionNo))
                 {
-                    CaseDefintionNo = null;
+                    CaseDefinitionNo = null;
                 }
                 else
                 {
-                    CaseDefintionNo = caseDefinitionNo;
+                    CaseDefinitionNo = caseDefinitionNo;
                 }
                                 
             }

@@ -62,9 +62,9 @@ namespace PriraTor.Connectors.Therefore.Service.Actions
 
                     category = clientResult.Value;
                 }
-                else if (settings.CaseDefintionNo.HasValue)
+                else if (settings.CaseDefinitionNo.HasValue)
                 {
-                    var clientResult = thereforeClient.GetCaseDefinition(settings.CaseDefintionNo.Value);
+                    var clientResult = thereforeClient.GetCaseDefinition(settings.CaseDefinitionNo.Value);
                     if (!clientResult.Success)
                     {
                         return new LookupValuesResult(StatusCodes.AR_USER_ERROR, clientResult.ErrorMessage);
@@ -122,7 +122,7 @@ namespace PriraTor.Connectors.Therefore.Service.Actions
 
             public string Category { get; set; }
 
-            public int? CaseDefintionNo { get; set; }
+            public int? CaseDefinitionNo { get; set; }
 
             public string CategoryField { get; set; }
 
@@ -133,10 +133,10 @@ namespace PriraTor.Connectors.Therefore.Service.Actions
                 // gives 7.
                 if (!int.TryParse(action_settings[CASE_DEFINITION_NO_PARAM_ID].Value, out var caseDefinitionNo))
                 {
-                    CaseDefintionNo = null;
+                    CaseDefinitionNo = null;
                 } else
                 {
-                    CaseDefintionNo = caseDefinitionNo;
+                    CaseDefinitionNo = caseDefinitionNo;
                 }
                 CategoryField = action_settings[CATEGORY_FIELD_PARAM_ID].Value;
             }
