@@ -55,14 +55,14 @@ namespace PriraTor.Connectors.Therefore.Service.Actions
                     }
 
                     var doc_id = 0;
-                    // A version of -1 is passed when the node id carries no version; a reference
-                    // supplies both id and version.
-                    var doc_ver = -1;
+                    // A stream number of -1 is passed when the node id carries no stream; a
+                    // reference supplies both id and stream number.
+                    var stream_no = -1;
                     if (DocumentReferenceUtil.IsReference(node_id))
                     {
                         var parts = DocumentReferenceUtil.Split(node_id);
                         doc_id = parts.Item1;
-                        doc_ver = parts.Item2;
+                        stream_no = parts.Item2;
                     }
                     else
                     {
@@ -79,13 +79,13 @@ namespace PriraTor.Connectors.Therefore.Service.Actions
                     // The document is written to the shared temp folder, and the client returns
                     // the name it saved under.
                     var save_path = Path.GetTempPath();
-                    var file_name = client.DownloadDocument(doc_id, doc_ver, save_path);
-                    if (!file_name.Success)
+                    var download_result = client.DownloadDocument(doc_id, stream_no, save_path);
+                    if (!download_result.Success)
                     {
-                        return new GetContentStreamResult(StatusCodes.BadRequest, file_name.ErrorMessage);
+                        return new GetContentStreamResult(StatusCodes.BadRequest, download_result.ErrorMessage);
                     }
 
-                    var path = Path.Combine(save_path, file_name.Value);
+                    var path = Path.Combine(save_path, download_result.Value);
 
                     context.LogDebugMessage(LogLevel.Debug, $"Downloaded file from Therefore: {node_id}");
                     context.LogDebugMessage(LogLevel.Debug, $"Opening file stream with DeleteOnClose option '{path}'");
@@ -98,7 +98,7 @@ namespace PriraTor.Connectors.Therefore.Service.Actions
                     return new GetContentStreamResult
                     {
                         Status = StatusCodes.Success,
-                        FileName = FileSystemUtil.GenerateVersionedFilePath(file_name.Value),
+                        FileName = FileSystemUtil.GenerateVersionedFilePath(download_result.Value),
                         ContentLength = file_stream.Length,
                         ContentStream = file_stream
                     };
